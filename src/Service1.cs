@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.ServiceProcess;
+using System.Diagnostics;
+
+namespace TelbeLio
+{
+    public partial class Service1 : ServiceBase
+    {
+        private static Process _waProcess;
+        private readonly string _waCommand;
+        private static string _pathWA;
+        private static string _currentPath;
+        private static int _port;
+        private static int _npmProcessId;
+        private static bool isClosed;
+        public Service1()
+        {
+            InitializeComponent();
+            _waCommand = "npm run win-start";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            // The args passed to OnStart are replaced by the process command line, so the port
+            // comes from the arguments the service executable was launched with, not from start
+            // parameters given at service start.
+            args = Environment.GetCommandLineArgs();
+            _currentPath = AppDomain.CurrentDomain.BaseDirectory;
+            _port = 3125;
+            WriteToFile("PathWhatsappJs Args, " + string.Join(", ", args), LogStatus.Information);
+            // Every argument that parses as an integer overwrites the port, so the last numeric
+            // argument wins; with none, 3125 is kept.
+            foreach (var arg in args)
+            {
+                int portTemp;
+                if (int.TryParse(arg, out portTemp))
+                {
+                    _port = portTemp;
+                }
+            }
+            if (!string.IsNullOrEmpty(_currentPath) && Directory.Exists(_currentPath) == true)
+            {
+                _pathWA = _currentPath;
+                _waProcess = new Process()
+                {
+                    StartInfo = new ProcessStartInfo
+                    {
+                        FileName = "cmd.exe",
+                        Arguments = "/c " + _waCommand,
+                        WorkingDirectory = _pathWA,
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    }
+                };
+
+                // PORT and WEBHOOK are set on the shared StartInfo, so the restart in the Exited
+                // handler reuses the same values.
+                _waProcess.StartInfo.Environment["PORT"] = _port.ToString();
+                _waProcess.StartInfo.Environment["WEBHOOK"] = "http://localhost:" + _port.ToString() + "/php-simple/webhook.php";
+                WriteToFile("PathWhatsappJs Exist, path=" + _currentPath, LogStatus.Information);
+            }
+            else
+            {
+                WriteToFile("PathWhatsappJs not exist, path=" + _currentPath, LogStatus.Error);
+            }
+
+            if (_waProcess != null)
+            {
+                _waProcess.EnableRaisingEvents = true;
+                // Restarts on every exit, including a crash right after starting, with no delay or
+                // retry limit.
+                _waProcess.Exited += new EventHandler((object sender, EventArgs eventArgs) =>
+                {
+                    // Set by OnStop so that the exit caused by killing the process there does not
+                    // trigger a restart.
+                    if (isClosed)
+                        return;
+
+                    //RESTART ON EXITED
+                    WriteToFile("Restarting service", LogStatus.Information);
+                    try
+                    {
+                        // The process has already exited here, so Kill may throw; the empty catch
+                        // keeps that from skipping the restart, though it also skips StopNode.
+                        _waProcess.Kill();
+                        StopNode();
+                    }
+                    catch (Exception)
+                    {
+
+                    }
+                    _waProcess.Start();
+                    // Recorded so StopNode spares this process id.
+                    _npmProcessId = _waProcess.Id;
+                    WriteToFile(string.Format("Service Running on port: {0}", _port), LogStatus.Information);
+
+                });
+
+                _waProcess.Start();
+                _npmProcessId = _waProcess.Id;
+                WriteToFile(string.Format("Running on port: {0}", _port), LogStatus.Information);
+            }
+            else
+            {
+                WriteToFile("Failed Running _waProcess is null", LogStatus.Information);
+                // With no working directory there is nothing to supervise, so the service stops
+                // itself.
+                Stop();
+            }
+        }
+        private void StopNode()
+        {
+            try
+            {
+                // Kills every process named node on the machine except the recorded id, not only
+                // those started by this service.
+                Process[] procs = Process.GetProcessesByName("node");
+                foreach (Process proc in procs)
+                {
+                    if (proc.Id != _npmProcessId)
+                    {
+                        // Killing cmd.exe alone does not end the node children npm started, so
+                        // they are killed here.
+                        proc.Kill();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteToFile("Error Stopping Node " + ex.Message, LogStatus.Error);
+            }
+        }
+        protected override void OnStop()
+        {
+            isClosed = true;
+
+            if (_waProcess != null)
+            {
+                if (!_waProcess.HasExited)
+                {
+                    _waProcess.Kill();
+                    StopNode();
+                    WriteToFile("Process stopped", LogStatus.Information);
+                }
+                else
+                {
+                    WriteToFile("_waProcess alreaady stopped", LogStatus.Information);
+                }
+
+            }
+            else
+            {
+                WriteToFile("Can't stop process _waProcess is null", LogStatus.Information);
+            }
+
+        }
+
+        public void WriteToFile(string Message, LogStatus status = LogStatus.Information)
+        {
+            string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            // The date format follows the current culture; slashes are replaced because they
+            // cannot appear in a file name, giving one log file per day.
+            string filepath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
+            String msgToFile = @"[" + status.ToString() + @"] " + DateTime.Now.ToString("g") + " " + Message;
+
+            // File.AppendText also creates a missing file, so both branches produce the same
+            // result.
+            if (!File.Exists(filepath))
+            {
+                // Create a file to write to.   
+                using (StreamWriter sw = File.CreateText(filepath))
+                {
+                    sw.WriteLine(msgToFile);
+                }
+            }
+            else
+            {
+                using (StreamWriter sw = File.AppendText(filepath))
+                {
+                    sw.WriteLine(msgToFile);
+                }
+            }
+        }
+
+        public enum LogStatus
+        {
+            Varbose,
+            Information,
+            Warning,
+            Error
+        }
+    }
+}
