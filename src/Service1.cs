@@ -81,10 +81,11 @@ namespace TelbeLio
                     WriteToFile("Restarting service", LogStatus.Information);
                     try
                     {
-                        // The process has already exited here, so Kill may throw; the empty catch
-                        // keeps that from skipping the restart, though it also skips StopNode.
-                        _waProcess.Kill();
+                        // Leftover node processes are cleared first; the process has already
+                        // exited here, so Kill may throw, and the empty catch keeps that from
+                        // skipping the restart.
                         StopNode();
+                        _waProcess.Kill();
                     }
                     catch (Exception)
                     {
