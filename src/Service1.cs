@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ServiceProcess;
 using System.Diagnostics;
+using System.Threading;
 
 namespace TelbeLio
 {
@@ -68,10 +69,11 @@ namespace TelbeLio
             if (_waProcess != null)
             {
                 _waProcess.EnableRaisingEvents = true;
-                // Restarts on every exit, including a crash right after starting, with no delay or
-                // retry limit.
+                // Restarts on every exit, including a crash right after starting, after a pause so
+                // that an app that exits at once is not restarted in a busy loop.
                 _waProcess.Exited += new EventHandler((object sender, EventArgs eventArgs) =>
                 {
+                    Thread.Sleep(TimeSpan.FromSeconds(5));
                     // Set by OnStop so that the exit caused by killing the process there does not
                     // trigger a restart.
                     if (isClosed)
