@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ServiceProcess;
 using System.Diagnostics;
+using System.Management;
 using System.Threading;
 
 namespace TelbeLio
@@ -94,7 +95,7 @@ namespace TelbeLio
 
                     }
                     _waProcess.Start();
-                    // Recorded so StopNode spares this process id.
+                    // Recorded so StopNode can tell the node processes started under it.
                     _npmProcessId = _waProcess.Id;
                     WriteToFile(string.Format("Service Running on port: {0}", _port), LogStatus.Information);
 
@@ -116,16 +117,23 @@ namespace TelbeLio
         {
             try
             {
-                // Kills every process named node on the machine except the recorded id, not only
-                // those started by this service.
+                // Kills the node processes started by this service; node programs that others
+                // started are left running.
                 Process[] procs = Process.GetProcessesByName("node");
                 foreach (Process proc in procs)
                 {
-                    if (proc.Id != _npmProcessId)
+                    try
                     {
-                        // Killing cmd.exe alone does not end the node children npm started, so
-                        // they are killed here.
-                        proc.Kill();
+                        if (StartedHere(proc.Id))
+                        {
+                            // Killing cmd.exe alone does not end the node children npm started, so
+                            // they are killed here.
+                            proc.Kill();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteToFile("Error Stopping Node " + ex.Message, LogStatus.Error);
                     }
                 }
             }
@@ -134,6 +142,36 @@ namespace TelbeLio
                 WriteToFile("Error Stopping Node " + ex.Message, LogStatus.Error);
             }
         }
+        // True when the recorded cmd.exe or this service is among the process's ancestors. A child
+        // of an exited cmd.exe keeps its id as parent on Windows; on Linux it passes to the first
+        // process of its PID namespace, which is this service when it runs in a namespace of its own.
+        private static bool StartedHere(int id)
+        {
+            // Bounded, as on Windows a reused id can make the parents run in a circle.
+            for (int depth = 0; id > 0 && depth < 64; depth++)
+            {
+                if (id == _npmProcessId || id == Process.GetCurrentProcess().Id)
+                    return true;
+                id = Environment.OSVersion.Platform == PlatformID.Unix ? UnixParentId(id) : WindowsParentId(id);
+            }
+            return false;
+        }
+
+        private static int UnixParentId(int id)
+        {
+            // /proc/<id>/stat reads "id (name) state parent ..."; the name may hold spaces.
+            string stat = File.ReadAllText("/proc/" + id + "/stat");
+            return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+        }
+
+        private static int WindowsParentId(int id)
+        {
+            using (ManagementObject process = new ManagementObject("Win32_Process.Handle='" + id + "'"))
+            {
+                return Convert.ToInt32(process["ParentProcessId"]);
+            }
+        }
+
         protected override void OnStop()
         {
             isClosed = true;
