@@ -147,10 +147,11 @@ namespace TelbeLio
         // process of its PID namespace, which is this service when it runs in a namespace of its own.
         private static bool StartedHere(int id)
         {
+            int serviceId = Process.GetCurrentProcess().Id;
             // Bounded, as on Windows a reused id can make the parents run in a circle.
             for (int depth = 0; id > 0 && depth < 64; depth++)
             {
-                if (id == _npmProcessId || id == Process.GetCurrentProcess().Id)
+                if (id == _npmProcessId || id == serviceId)
                     return true;
                 id = Environment.OSVersion.Platform == PlatformID.Unix ? UnixParentId(id) : WindowsParentId(id);
             }
